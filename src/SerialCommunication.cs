@@ -81,10 +81,11 @@ namespace CylinderConfTool.Device
             {
                 if (!m_running) return;
                 m_running = false;
+                // BaseStream is only there while the port is open, so it is re-registered first.
+                GC.ReRegisterForFinalize(m_serialPort.BaseStream);
                 // Closing the port makes the blocked ReadLine throw, which lets ReadThread see
                 // m_running false and exit.
                 m_serialPort.Close();
-                GC.ReRegisterForFinalize(m_serialPort.BaseStream);
                 // Waits for ReadThread to set m_stopped. m_stopped is never reset, so after one
                 // Start/Stop cycle later Stops return without waiting.
                 while (!m_stopped)
