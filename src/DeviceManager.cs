@@ -12,8 +12,7 @@ namespace CylinderConfTool.Device
     public class DeviceManager
     {
         // Milliseconds to wait for the device's response to a read.
-        public const long RESPONSE_TIMEOUT = 1000;
-        public const float INVALID_VBATT = 0xFFFF;
+        const long RESPONSE_TIMEOUT = 1000;
 
         //events
         public event EventIncomingFrameHandler EventMonitorFrame;
@@ -63,7 +62,7 @@ namespace CylinderConfTool.Device
             string value = ReadValue(DeviceProtocol.READ_VBATT);
             if (value != null && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out volts))
                 return volts;
-            return INVALID_VBATT;
+            return 0xFFFF;
         }
 
         // Sends the request and returns the text between the response's "<type>," and its
