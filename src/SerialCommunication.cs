@@ -172,20 +172,24 @@ namespace CylinderConfTool.Device
         }
         public void SetStopBits(string stopBits)
         {
-            // The input is lowercased before matching, so the "None" case can never match and an
-            // unmatched value leaves the stop bits unchanged.
+            // Takes a number or a name as GetStopBits gives it, in any case. The input is
+            // lowercased before matching, so the "None" case can never match and an unmatched
+            // value leaves the stop bits unchanged.
             switch (stopBits.ToLower())
             {
                 case ("1"):
+                case ("one"):
                     m_serialPort.StopBits = StopBits.One;
                     break;
                 case ("None"):
                     m_serialPort.StopBits = StopBits.None;
                     break;
                 case ("2"):
+                case ("two"):
                     m_serialPort.StopBits = StopBits.Two;
                     break;
                 case ("1.5"):
+                case ("onepointfive"):
                     m_serialPort.StopBits = StopBits.OnePointFive;
                     break;
                 default:

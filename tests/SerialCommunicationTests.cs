@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
 using CylinderConfTool.Device;
 using Xunit;
 
@@ -16,11 +18,17 @@ namespace CylinderConfTool.Tests
             {
                 SerialCommunication serial = new SerialCommunication();
                 serial.SetSerialPort(PORT);
+                // A name as GetStopBits gives it.
+                serial.SetStopBits("Two");
                 List<string> incoming = new List<string>();
                 List<byte[]> outgoing = new List<byte[]>();
-                serial.EventIncomingFrame += delegate (string frame) { lock (incoming) { incoming.Add(frame); } };
+                Thread reader = null;
+                serial.EventIncomingFrame += delegate (string frame) { lock (incoming) { incoming.Add(frame); reader = Thread.CurrentThread; } };
                 serial.EventOutcomingFrame += delegate (byte[] frame) { outgoing.Add(frame); };
                 Assert.True(serial.Start());
+                ProcessStartInfo stty = new ProcessStartInfo("stty", "-F " + PORT + " -a");
+                stty.RedirectStandardOutput = true;
+                Assert.Contains(" cstopb", Process.Start(stty).StandardOutput.ReadToEnd());
 
                 serial.InsertFrameToSend("AB");
                 serial.InsertFrameToSend(new byte[] { 1, 2 });
@@ -33,6 +41,7 @@ namespace CylinderConfTool.Tests
                 Assert.Equal(new string[] { "R,1\n\r", "AB\n\r", "D,2\n\r" }, incoming);
 
                 serial.Stop();
+                Assert.False(reader.IsAlive);
                 Assert.False(serial.Running);
                 Assert.False(serial.Connected);
             }
