@@ -63,8 +63,9 @@ namespace CylinderConfTool.Device
                 GC.SuppressFinalize(m_serialPort.BaseStream);
                 ThreadStart readJob = new ThreadStart(ReadThread);
                 // Set before the thread starts so ReadThread does not exit its loop on the first
-                // check.
+                // check, and Stop waits for this reader.
                 m_running = true;
+                m_stopped = false;
                 Thread th = new Thread(readJob);
                 th.Start();
                 return true;
@@ -86,8 +87,7 @@ namespace CylinderConfTool.Device
                 // Closing the port makes the blocked ReadLine throw, which lets ReadThread see
                 // m_running false and exit.
                 m_serialPort.Close();
-                // Waits for ReadThread to set m_stopped. m_stopped is never reset, so after one
-                // Start/Stop cycle later Stops return without waiting.
+                // Waits for ReadThread to set m_stopped.
                 while (!m_stopped)
                 {
                     System.Threading.Thread.Sleep(100);
