@@ -20,6 +20,7 @@ namespace CylinderConfTool.Device
         object m_locker = new object();
         bool m_inLoopScan;
         bool m_enableKeepalive = true;
+        Thread m_scanThread;
 
         public SerialManager(DeviceManager deviceMgr)
         {
@@ -27,6 +28,11 @@ namespace CylinderConfTool.Device
         }
         public bool Start()
         {
+            // A scan thread that still runs, stopped or not, ends before the new one starts, so
+            // only one scan uses the link.
+            m_running = false;
+            if (m_scanThread != null)
+                m_scanThread.Join();
             m_running = true;
             if (m_serial != null)
             {
@@ -34,8 +40,8 @@ namespace CylinderConfTool.Device
                 m_serial = null;
             }
 
-            Thread readThread = new Thread(ThreadScan);
-            readThread.Start();
+            m_scanThread = new Thread(ThreadScan);
+            m_scanThread.Start();
 
             // Always returns false; the outcome of the scan is reported through Connected and the
             // device manager's connection state.

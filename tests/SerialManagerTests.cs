@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using CylinderConfTool.Device;
 using CylinderConfTool.Model;
 using Xunit;
@@ -88,6 +89,18 @@ namespace CylinderConfTool.Tests
             device.Answer = null;
             Assert.True(FakeDevice.WaitFor(delegate { return !Manager.Connected; }, 10));
             Assert.Equal(ConnectionState.STATE_SCANNING, m_deviceManager.ConnectionState);
+        }
+
+        [Fact]
+        public void StartAgainLeavesOneScan()
+        {
+            FakeDevice device = Connect(true);
+            Manager.Start();
+            Assert.True(FakeDevice.WaitFor(delegate { return Manager.Connected; }, 10));
+            int before = device.Received.Length;
+            // One scan thread sends one battery read in 3.5 s.
+            Thread.Sleep(3500);
+            Assert.Single(device.Received[before..], (byte)'B');
         }
 
         [Fact]
