@@ -125,40 +125,44 @@ namespace CylinderConfTool.Device
             }
             else
             {
-                // Frames are collected only while a request is still short of its expected count;
-                // the reader thread adds to the list without taking m_locker.
-                if (m_lResponseFrames.Count < m_numRequestedFrames)
+                // Frames are collected only while a request is still short of its expected count.
+                // The sender holds m_locker while it waits, so the reader thread takes the list's
+                // own lock instead.
+                lock (m_lResponseFrames)
                 {
-                    Tracer.GetInstance().LogDebug(DateTime.Now.ToString() + " <= RESPONSE : " + strFrame);
-                    m_lResponseFrames.Add(strFrame);
-                }
-                else
-                {
-                    //check si c'est une trame qui correspond a une trame non sollicitee.
-                    byte address = (byte)strFrame[0];
-                    byte typeFrame = (byte)strFrame[1];
-                    byte lrc1 = (byte)strFrame[strFrame.Length - 2];
-                    byte lrc2 = (byte)strFrame[strFrame.Length - 1];
-                    Byte ACTION_SENSOR_FRAME = (byte)(',');
-                    Byte UN_SOLICITED_ACTION_SENSOR_FRAME = (byte)(':');
-                    if ((typeFrame == ACTION_SENSOR_FRAME) || (typeFrame == UN_SOLICITED_ACTION_SENSOR_FRAME)) 
+                    if (m_lResponseFrames.Count < m_numRequestedFrames)
                     {
-                        if (DeviceProtocol.IsResponseStart(address) &&  lrc1 == '\n' && lrc2 == '\r') 
-                        {
-                            // Skips the address and type bytes at the front and the two terminator
-                            // bytes at the end, e.g. a 10-char frame gives a 6-byte payload.
-                            byte[] unsolicitedFrame = new byte[strFrame.Length-4];
-                            for (int i = 0; i < unsolicitedFrame.Length; i++)
-                            {
-                                unsolicitedFrame[i] = (byte)strFrame[i + 2];
-                            }
-                            Tracer.GetInstance().LogDebug(DateTime.Now.ToString() + " <= UNSOLICITED : " + strFrame);
-                            return;
-                        }
+                        Tracer.GetInstance().LogDebug(DateTime.Now.ToString() + " <= RESPONSE : " + strFrame);
+                        m_lResponseFrames.Add(strFrame);
                     }
+                    else
+                    {
+                        //check si c'est une trame qui correspond a une trame non sollicitee.
+                        byte address = (byte)strFrame[0];
+                        byte typeFrame = (byte)strFrame[1];
+                        byte lrc1 = (byte)strFrame[strFrame.Length - 2];
+                        byte lrc2 = (byte)strFrame[strFrame.Length - 1];
+                        Byte ACTION_SENSOR_FRAME = (byte)(',');
+                        Byte UN_SOLICITED_ACTION_SENSOR_FRAME = (byte)(':');
+                        if ((typeFrame == ACTION_SENSOR_FRAME) || (typeFrame == UN_SOLICITED_ACTION_SENSOR_FRAME)) 
+                        {
+                            if (DeviceProtocol.IsResponseStart(address) &&  lrc1 == '\n' && lrc2 == '\r') 
+                            {
+                                // Skips the address and type bytes at the front and the two terminator
+                                // bytes at the end, e.g. a 10-char frame gives a 6-byte payload.
+                                byte[] unsolicitedFrame = new byte[strFrame.Length-4];
+                                for (int i = 0; i < unsolicitedFrame.Length; i++)
+                                {
+                                    unsolicitedFrame[i] = (byte)strFrame[i + 2];
+                                }
+                                Tracer.GetInstance().LogDebug(DateTime.Now.ToString() + " <= UNSOLICITED : " + strFrame);
+                                return;
+                            }
+                        }
                    
-                    Tracer.GetInstance().LogError("Unsolicited incomming frame: Invalid frame received");
-                }                    
+                        Tracer.GetInstance().LogError("Unsolicited incomming frame: Invalid frame received");
+                    }                    
+                }
             }
         }
 
@@ -200,8 +204,11 @@ namespace CylinderConfTool.Device
 
                     // Reset under the lock so responses from an earlier request are not counted
                     // toward this one.
-                    m_lResponseFrames.Clear();
-                    m_numRequestedFrames = numResponses;
+                    lock (m_lResponseFrames)
+                    {
+                        m_lResponseFrames.Clear();
+                        m_numRequestedFrames = numResponses;
+                    }
                     byte[] frame = CreateFrame(type,content);
                     if (m_serial != null)
                         m_serial.InsertFrameToSend(frame);
@@ -222,32 +229,35 @@ namespace CylinderConfTool.Device
                     }
 
                     //on a le bon nombre de trames, on verifie la validite.
-                    while (m_lResponseFrames.Count > 0)
+                    lock (m_lResponseFrames)
                     {
-                        String respFrame = m_lResponseFrames[0];
-                        byte address = (byte)respFrame[0];
-                        byte typeFrame = (byte)respFrame[1];
-                        byte type2 = (byte)respFrame[2];
-                        byte lrc1 = (byte)respFrame[respFrame.Length - 2];
-                        byte lrc2 = (byte)respFrame[respFrame.Length - 1];
-                        // A response is accepted if its second or third character is ',' or ':',
-                        // its first byte is a response start and it ends with "\n\r"; one bad
-                        // frame rejects the whole set.
-                        if ((typeFrame==',' || typeFrame==':' || type2==':')
-                            && DeviceProtocol.IsResponseStart(address) && lrc1==(byte)'\n' && lrc2 ==(byte) '\r') 
+                        while (m_lResponseFrames.Count > 0)
                         {
-                            byte[] receivedFrame = new byte[respFrame.Length];
-                            for (int i = 0; i < respFrame.Length; i++)
+                            String respFrame = m_lResponseFrames[0];
+                            byte address = (byte)respFrame[0];
+                            byte typeFrame = (byte)respFrame[1];
+                            byte type2 = (byte)respFrame[2];
+                            byte lrc1 = (byte)respFrame[respFrame.Length - 2];
+                            byte lrc2 = (byte)respFrame[respFrame.Length - 1];
+                            // A response is accepted if its second or third character is ',' or ':',
+                            // its first byte is a response start and it ends with "\n\r"; one bad
+                            // frame rejects the whole set.
+                            if ((typeFrame==',' || typeFrame==':' || type2==':')
+                                && DeviceProtocol.IsResponseStart(address) && lrc1==(byte)'\n' && lrc2 ==(byte) '\r') 
                             {
-                                receivedFrame[i] = (byte)respFrame[i];
-                            }                               
-                            receivedFrames.Add(receivedFrame);
+                                byte[] receivedFrame = new byte[respFrame.Length];
+                                for (int i = 0; i < respFrame.Length; i++)
+                                {
+                                    receivedFrame[i] = (byte)respFrame[i];
+                                }                               
+                                receivedFrames.Add(receivedFrame);
+                            }
+                            else{
+                                Tracer.GetInstance().LogError("SendWithResponses() : Invalid frame received");
+                                return null;
+                            }
+                            m_lResponseFrames.RemoveAt(0);
                         }
-                        else{
-                            Tracer.GetInstance().LogError("SendWithResponses() : Invalid frame received");
-                            return null;
-                        }
-                        m_lResponseFrames.RemoveAt(0);
                     }
                     return receivedFrames;
                 }
