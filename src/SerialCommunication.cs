@@ -30,7 +30,7 @@ namespace CylinderConfTool.Device
         /// <summary>
         /// Never read or written in this class; outgoing frames are built per call instead.
         /// </summary>
-        byte[] m_tempFrame = new byte[1024];
+        byte[] m_tempFrame = new byte[MAX_FRAME_SIZE];
         
         bool m_running;
         bool m_stopped;
