@@ -41,7 +41,7 @@ namespace CylinderConfTool.Device
         {
             try{
                 m_serialPort = new SerialPort();
-                m_serialPort.WriteTimeout = (100);
+                m_serialPort.WriteTimeout = 100;
                 // Reads effectively never time out, so ReadLine blocks until a line arrives or the
                 // port is closed under it.
                 m_serialPort.ReadTimeout = Int32.MaxValue;
@@ -61,13 +61,11 @@ namespace CylinderConfTool.Device
                 // Finalization of the base stream is suppressed while open and re-registered in
                 // Stop; the two calls must stay paired.
                 GC.SuppressFinalize(m_serialPort.BaseStream);
-                ThreadStart readJob = new ThreadStart(ReadThread);
                 // Set before the thread starts so ReadThread does not exit its loop on the first
                 // check, and Stop waits for this reader.
                 m_running = true;
                 m_stopped = false;
-                Thread th = new Thread(readJob);
-                th.Start();
+                new Thread(ReadThread).Start();
                 return true;
             }
             catch (Exception e)
@@ -122,8 +120,7 @@ namespace CylinderConfTool.Device
         }
         public string[] GetSerialPortsNames()
         {
-            string[] ports = SerialPort.GetPortNames();
-            return ports;
+            return SerialPort.GetPortNames();
         }
         public void SetSerialPort(string name)
         {
@@ -142,7 +139,7 @@ namespace CylinderConfTool.Device
         {
             try
             {
-                m_serialPort.BaudRate = (int.Parse(baud));
+                m_serialPort.BaudRate = int.Parse(baud);
             }
             catch (Exception)
             {
@@ -153,7 +150,7 @@ namespace CylinderConfTool.Device
         {
             try
             {
-                m_serialPort.DataBits = (short.Parse(dataBits));
+                m_serialPort.DataBits = short.Parse(dataBits);
             }
             catch (Exception)
             {
@@ -162,7 +159,7 @@ namespace CylinderConfTool.Device
         public string[] GetStopBits()
         {
             int index=0;
-            string[] stopBits = new string[(System.Enum.GetNames(typeof(StopBits))).Length];
+            string[] stopBits = new string[System.Enum.GetNames(typeof(StopBits)).Length];
             foreach (string sb in System.Enum.GetNames(typeof(StopBits)))
             {
                 stopBits[index] = sb;
@@ -199,7 +196,7 @@ namespace CylinderConfTool.Device
         public string[] GetParities()
         {
             int index = 0;
-            string[] parities = new string[(System.Enum.GetNames(typeof(Parity))).Length];
+            string[] parities = new string[System.Enum.GetNames(typeof(Parity)).Length];
             foreach (string p in System.Enum.GetNames(typeof(Parity)))
             {
                 parities[index] = p;
@@ -260,11 +257,9 @@ namespace CylinderConfTool.Device
         {
             try
             {
-                int pos = 0;
-                int size = frame.Length;
                 // Write errors, including the 100 ms write timeout, are logged and swallowed; the
                 // outgoing event is raised only after a successful write.
-                m_serialPort.Write(frame, pos, size);
+                m_serialPort.Write(frame, 0, frame.Length);
                 OnOutcomingFrame(frame);
             }
             catch (Exception e)
