@@ -132,8 +132,8 @@ namespace CylinderConfTool.Device
         {
             // Offered as strings; SetBaudRate parses them and only logs when parsing or the port
             // rejects the value.
-            String[] ports = { "2400", "4800", "9600", "19200", "38400", "57600" };
-            return ports;
+            String[] baudRates = { "2400", "4800", "9600", "19200", "38400", "57600" };
+            return baudRates;
         }
         public void SetBaudRate(string baud)
         {
