@@ -140,13 +140,13 @@ namespace CylinderConfTool.Device
                         //check si c'est une trame qui correspond a une trame non sollicitee.
                         byte address = (byte)strFrame[0];
                         byte typeFrame = (byte)strFrame[1];
-                        byte lrc1 = (byte)strFrame[strFrame.Length - 2];
-                        byte lrc2 = (byte)strFrame[strFrame.Length - 1];
-                        Byte ACTION_SENSOR_FRAME = (byte)(',');
-                        Byte UN_SOLICITED_ACTION_SENSOR_FRAME = (byte)(':');
+                        byte terminator1 = (byte)strFrame[strFrame.Length - 2];
+                        byte terminator2 = (byte)strFrame[strFrame.Length - 1];
+                        Byte ACTION_SENSOR_FRAME = (byte)',';
+                        Byte UN_SOLICITED_ACTION_SENSOR_FRAME = (byte)':';
                         if ((typeFrame == ACTION_SENSOR_FRAME) || (typeFrame == UN_SOLICITED_ACTION_SENSOR_FRAME)) 
                         {
-                            if (DeviceProtocol.IsResponseStart(address) &&  lrc1 == '\n' && lrc2 == '\r') 
+                            if (DeviceProtocol.IsResponseStart(address) &&  terminator1 == '\n' && terminator2 == '\r') 
                             {
                                 // Skips the address and type bytes at the front and the two terminator
                                 // bytes at the end, e.g. a 10-char frame gives a 6-byte payload.
@@ -237,13 +237,13 @@ namespace CylinderConfTool.Device
                             byte address = (byte)respFrame[0];
                             byte typeFrame = (byte)respFrame[1];
                             byte type2 = (byte)respFrame[2];
-                            byte lrc1 = (byte)respFrame[respFrame.Length - 2];
-                            byte lrc2 = (byte)respFrame[respFrame.Length - 1];
-                            // A response is accepted if its second or third character is ',' or ':',
-                            // its first byte is a response start and it ends with "\n\r"; one bad
-                            // frame rejects the whole set.
+                            byte terminator1 = (byte)respFrame[respFrame.Length - 2];
+                            byte terminator2 = (byte)respFrame[respFrame.Length - 1];
+                            // A response is accepted if its second character is ',' or ':' or its third
+                            // is ':', its first byte is a response start and it ends with "\n\r"; one
+                            // bad frame rejects the whole set.
                             if ((typeFrame==',' || typeFrame==':' || type2==':')
-                                && DeviceProtocol.IsResponseStart(address) && lrc1==(byte)'\n' && lrc2 ==(byte) '\r') 
+                                && DeviceProtocol.IsResponseStart(address) && terminator1=='\n' && terminator2 =='\r') 
                             {
                                 byte[] receivedFrame = new byte[respFrame.Length];
                                 for (int i = 0; i < respFrame.Length; i++)
