@@ -293,7 +293,6 @@ namespace CylinderConfTool.Device
             
             int scanNumber=0;
             m_scanning = true;
-            m_running = true;
             m_enableKeepalive = true;
             // Gives up after MAX_NUM_SCANS consecutive passes without a connection; a live
             // connection resets the count.
